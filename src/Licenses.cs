@@ -515,9 +515,8 @@ public partial class Licenses : IDisposable {
 		if (UseLegacyHardwareIdWhenActivating) {
 			return mLegacyMachineId;
 		}
-		// Only an empty string selects the built-in id here. A null value is treated as a device
-		// name and goes to the alternative lookup.
-		if (UseAlternativeSimboxDevice != "") {
+		// Null or an empty string selects the built-in id; any other value names a device.
+		if (!string.IsNullOrEmpty(UseAlternativeSimboxDevice)) {
 			return getMachineIdFromAlternativeDevice ();
 		} else {
 			return mMachineId;
