@@ -56,8 +56,8 @@ public static unsafe class NativeLicenseLibrary {
 		for (int i = entries.Count - 1; i >= 0; i--) {
 			LicenseInfo info = entries[i];
 			if ((uint)info.packageId == packageId) {
-				info.deleted = true;
 				if (markDeleted) {
+					info.deleted = true;
 					entries[i] = info;
 				} else {
 					entries.RemoveAt(i);

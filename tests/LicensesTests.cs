@@ -20,14 +20,19 @@ public class LicensesTests {
 		for (int i = 0; i < namesAndValues.Length; i += 2) {
 			key.SetValue(namesAndValues[i], namesAndValues[i + 1]);
 		}
-		typeof(Licenses).GetField("ta", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		forget();
 		Licenses.init("SIMSTORE-0042", 2.5, log.Add);
 		return Licenses.get();
 	}
 
+	/// Forgets the instance, as a new process of the calling program would start without one.
+	private static void forget() {
+		typeof(Licenses).GetField("ta", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+	}
+
 	[Fact]
 	public void StartCreatesOneInstance() {
-		typeof(Licenses).GetField("ta", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		forget();
 		Assert.Throws<Exception>(() => Licenses.get());
 		log.Clear();
 		Licenses licenses = start();
