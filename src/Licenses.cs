@@ -219,19 +219,19 @@ public partial class Licenses : IDisposable {
 	{
 		// A second call throws rather than replacing the instance, because the SimBox client
 		// callback and device id are registered only once.
-		if(ta != null)
+		if(instance != null)
 			throw new Exception("You may only call Licenses::init once");
 		SimboxManager.RegisterLogWriteCallback(logCallback);
 		SimboxManager.InitDeviceId(aSimStoreDeviceId, aSimStoreDeviceVersion);
-		ta = new Licenses();
+		instance = new Licenses();
 	}
 	
-	private static Licenses ta = null;
+	private static Licenses instance = null;
 	public static Licenses get()
 	{
-		if(ta == null)
+		if(instance == null)
 			throw new Exception("You need to call Licenses::init first");
-		return ta;
+		return instance;
 	}
 	
 	

@@ -27,7 +27,7 @@ public class LicensesTests {
 
 	/// Forgets the instance, as a new process of the calling program would start without one.
 	private static void forget() {
-		typeof(Licenses).GetField("ta", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		typeof(Licenses).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 	}
 
 	[Fact]
