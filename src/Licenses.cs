@@ -331,12 +331,11 @@ public partial class Licenses : IDisposable {
 	}
 
 	private unsafe void releaseNativeLicenses() {
-		NativeLicenseList* nativeLicenses = mNativeLicenses;
-		if (nativeLicenses != null) {
-			NativeLicenseLibrary.Destroy(nativeLicenses);
+		if (mNativeLicenses != null) {
+			NativeLicenseLibrary.Destroy(mNativeLicenses);
 			// The list is destroyed before its memory is freed, and the field is set to null so
 			// that a second dispose does nothing.
-			NativeLicenseLibrary.Free((void*)nativeLicenses, 68u);
+			NativeLicenseLibrary.Free(mNativeLicenses, 68u);
 			mNativeLicenses = null;
 		}
 	}
@@ -666,15 +665,13 @@ public partial class Licenses : IDisposable {
 							// Any unparsable version, missing registry value or I/O failure lands
 							// in the catch, so callers see null exactly as if the application were
 							// not installed.
-							Version currentVersion = new Version(versionInfo.ProductVersion);
-							return currentVersion;
+							return new Version(versionInfo.ProductVersion);
 						}
 					}
 				} else {
 					classesKey = Registry.LocalMachine.OpenSubKey(info.VersionRegistryKey, false);
 					if (classesKey != null) {
-						Version currentVersion = new Version(classesKey.GetValue(info.VersionRegistryValue).ToString());
-						return currentVersion;
+						return new Version(classesKey.GetValue(info.VersionRegistryValue).ToString());
 					}
 				}
 			}
