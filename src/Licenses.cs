@@ -507,7 +507,7 @@ public partial class Licenses : IDisposable {
 		return allPackages(null);
 	}
 
-	/** getMachineID
+	/** getMachineId
 	 * The identifier of the hardware this software is running on. */
 	public int getMachineId() {
 		// The legacy id overrides everything, including an alternative device.
@@ -540,7 +540,7 @@ public partial class Licenses : IDisposable {
 	}
 
 	/** generateActivationCode
-	 * Generates a code to ask for the activation of the given key on this machine (see getMachineID).
+	 * Generates a code to ask for the activation of the given key on this machine (see getMachineId).
 	 * @param key The key to request activation of.
 	 */
 	 public string generateActivationCode(string key) {
@@ -548,7 +548,7 @@ public partial class Licenses : IDisposable {
 	 }
 
 	/** activate
-	 * Activate a key based on an activation reply, on this machine (see getMachineID).
+	 * Activate a key based on an activation reply, on this machine (see getMachineId).
 	 */
 	public bool activate(string activationReply, string whence) {
 		return activate(activationReply, whence, (ushort)getMachineId());
