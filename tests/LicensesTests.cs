@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using NetLicenses;
 using Xunit;
 
-/// One test a job of NetLicenses, each through Licenses.init and Licenses.get with registry values it writes itself.
+/// Tests of NetLicenses, each through Licenses.init and Licenses.get with registry values it writes itself.
 public class LicensesTests {
 
 	private const string KEY = @"SOFTWARE\Zalrevel Medical\SimSW";
